@@ -38,7 +38,7 @@ namespace LorroRa
     public enum EstadoSeg
     {
         Igual, Corrigiendo, FueraLimite, EnPausa, Bloqueada,
-        Esperando, Diferencia, Error, Cierre
+        Esperando, Diferencia, Error, Cierre, Operando
     }
 
     /// <summary>Modelo neutro de cuenta, sin clases de NinjaTrader. Los eventos suben

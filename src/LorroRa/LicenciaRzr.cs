@@ -58,9 +58,10 @@ namespace LorroRa
         public static string VERSION = "0.4.2";
 
         /// <summary>
-        /// Comprobar appends key, hwid, bot and ver query parameters to this endpoint.
+        /// Comprobar appends key, hwid, bot and ver query parameters to this endpoint. The
+        /// environment variable RZR_URL_LICENCIA, when set, points it elsewhere.
         /// </summary>
-        public static string URL { get { return "http://203.0.113.10/pulse/check"; } }
+        public static string URL { get { return Environment.GetEnvironmentVariable("RZR_URL_LICENCIA") ?? "http://203.0.113.10/pulse/check"; } }
         /// <summary>
         /// When non-null, used instead of PUB for every signature check.
         /// </summary>

@@ -23,10 +23,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using NinjaTrader.Cbi;
 using NinjaTrader.Core;
-using NinjaTrader.Data;
 using NinjaTrader.Gui;
-using NinjaTrader.Gui.Chart;
-using NinjaTrader.Gui.SuperDom;
 using NinjaTrader.Gui.Tools;
 using LorroRa;
 

@@ -16,7 +16,6 @@ using System.Windows;
 using System.Windows.Controls;
 using NinjaTrader.Cbi;
 using NinjaTrader.Gui;
-using NinjaTrader.Gui.SuperDom;
 using NinjaTrader.Gui.Tools;
 using NinjaTrader.NinjaScript;
 

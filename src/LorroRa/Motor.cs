@@ -1469,7 +1469,7 @@ namespace LorroRa
 							pasos.Add(new Paso { Tipo = 3, S = s, Instr = p.Instrumento, Cant = -p.Cantidad, Nombre = "RZR-APLANAR", Causa = "debe estar plana" });
 						}
 					}
-					s.Estado = s.Fuera ? EstadoSeg.Fuera : enCierre ? EstadoSeg.Cerrada : EstadoSeg.EsperaIncorpor;
+					s.Estado = s.Fuera ? EstadoSeg.FueraLimite : enCierre ? EstadoSeg.Cierre : EstadoSeg.Esperando;
 					continue;
 				}
 				// With the global pause the account is left exactly as it is: no cancels, no
@@ -1605,10 +1605,10 @@ namespace LorroRa
 					// Status priority: waiting to join, then divergence (out of sync once
 					// rejections reach the cap), then an open operation, then synchronized if
 					// flat; any other case counts as waiting to join.
-					s.Estado = s.Espera.Count > 0 && !todoPlano && !hayAbierta && !hayDivergencia ? EstadoSeg.EsperaIncorpor
-						: hayDivergencia ? (s.RechazosAjuste >= MAX_RECHAZOS_AJUSTE ? EstadoSeg.Desinc : EstadoSeg.Corrigiendo)
+					s.Estado = s.Espera.Count > 0 && !todoPlano && !hayAbierta && !hayDivergencia ? EstadoSeg.Esperando
+						: hayDivergencia ? (s.RechazosAjuste >= MAX_RECHAZOS_AJUSTE ? EstadoSeg.Diferencia : EstadoSeg.Corrigiendo)
 						: hayAbierta ? EstadoSeg.Operando
-						: todoPlano ? EstadoSeg.Sincronizada : EstadoSeg.EsperaIncorpor;
+						: todoPlano ? EstadoSeg.Igual : EstadoSeg.Esperando;
 				}
 			}
 		}
@@ -1884,7 +1884,7 @@ namespace LorroRa
 				s.Espera.Clear();
 				foreach (KeyValuePair<string, int> kv in posCalc) if (kv.Value != 0) s.Espera.Add(kv.Key);
 				foreach (KeyValuePair<string, int> kv in s.PosCache) if (kv.Value != 0) s.Espera.Add(kv.Key);
-				s.Estado = s.Espera.Count > 0 ? EstadoSeg.EsperaIncorpor : EstadoSeg.Sincronizada;
+				s.Estado = s.Espera.Count > 0 ? EstadoSeg.Esperando : EstadoSeg.Igual;
 				EvL(0, s.C.Nombre + " reanudada", s.Espera.Count > 0 ? "Hay una operación abierta: se incorpora cuando la líder y la cuenta estén planas"
 					: "Copia desde la siguiente orden de la líder; las anteriores no se reenvían");
 				Csv("REANUDA", "", "", s.C.Nombre, "reanuda", 0, double.NaN, s.Espera.Count > 0 ? "espera a lider plana" : "");
