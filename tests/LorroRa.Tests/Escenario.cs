@@ -62,10 +62,10 @@ namespace LorroRa.Tests
 			return m;
 		}
 
-		/// <summary>Pulsos de un segundo, como los ve el motor.</summary>
+		/// <summary>Pulsos de un segundo, como los ve el motor, y lo que quede en los carriles.</summary>
 		public void Pulsos(int veces)
 		{
-			for (int i = 0; i < veces; i++) { Hora = Hora.AddSeconds(1); M.Pulso(); }
+			for (int i = 0; i < veces; i++) { Hora = Hora.AddSeconds(1); M.Pulso(); M.EsperarCarriles(3000); }
 		}
 
 		public Order Orden(string cuenta, OrderAction accion, OrderType tipo, int cant, double lim = 0, double stop = 0, string oco = "", string nombre = "manual")
@@ -73,6 +73,8 @@ namespace LorroRa.Tests
 			Account a = this[cuenta];
 			Order o = a.CreateOrder(Ins, accion, tipo, OrderEntry.Manual, TimeInForce.Day, cant, lim, stop, oco, nombre, NinjaTrader.Core.Globals.MaxDate, null);
 			a.Submit(new[] { o });
+			// una cuenta que tardó (p. ej. la primera compilación en caliente) pasa a su carril
+			if (M != null) M.EsperarCarriles(3000);
 			return o;
 		}
 		public void Cambiar(string cuenta, Order o, double lim)

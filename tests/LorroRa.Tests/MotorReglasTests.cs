@@ -92,7 +92,7 @@ namespace LorroRa.Tests
 			Motor m = esc.Motor("Sim101", "Sim102", "Sim103");
 			esc.Orden("Sim101", Compra, OrderType.Limit, 1, lim: 99);
 			Assert.True(esc.Evento("Sim102 responde lento"));
-			esc.Orden("Sim101", Compra, OrderType.Limit, 1, lim: 98);
+			esc["Sim101"].Submit(new[] { esc["Sim101"].CreateOrder(esc.Ins, Compra, OrderType.Limit, OrderEntry.Manual, TimeInForce.Day, 1, 98, 0, "", "manual", Rz.SinFecha, null) });
 			Assert.Equal(2, esc.Vivas("Sim103").Count);
 			Assert.Single(esc.Vivas("Sim102"));
 			puerta.Set();

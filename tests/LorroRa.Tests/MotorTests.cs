@@ -61,7 +61,7 @@ namespace LorroRa.Tests
 			esc.Orden("Sim101", Compra, OrderType.Market, 1);
 			esc.Orden("Sim102", Compra, OrderType.Market, 2);   // la cuenta opera a mano: 3 donde toca 1
 			esc.Pulsos(1);
-			Assert.Empty(esc.Nuestras("Sim102").Where(o => o.Name == Rz.N_AJUSTE));
+			Assert.DoesNotContain(esc.Nuestras("Sim102"), o => o.Name == Rz.N_AJUSTE);
 			esc.Pulsos(1);
 			Order aj = esc.Nuestras("Sim102").Single(o => o.Name == Rz.N_AJUSTE);
 			Assert.Equal(new[] { 2, 1 }, new[] { aj.Quantity, esc.Pos("Sim102") });
