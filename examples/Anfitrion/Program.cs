@@ -21,6 +21,9 @@ static class Anfitrion
 	static void Main()
 	{
 		Globals.UserDataDir = Path.Combine(Path.GetTempPath(), "Anfitrion RZR");
+		// la licencia se comprueba contra el servidor stand-in de esta máquina, nunca contra el real
+		if (Environment.GetEnvironmentVariable("RZR_URL_LICENCIA") == null)
+			Environment.SetEnvironmentVariable("RZR_URL_LICENCIA", "http://127.0.0.1:8765/pulse/check");
 		var con = new Connection("Sim", ConnectionStatus.Connected);
 		lock (Account.All)
 			foreach (string n in new[] { "Sim101", "Sim102", "Sim103" }) Account.All.Add(new Account(n, Provider.Simulator, con));
