@@ -48,8 +48,9 @@ namespace LorroRa
 			ajuste.SelectionChanged += (s, e) => { if (!volcando && ajuste.SelectedIndex >= 0) c.PonerAjuste((Ajuste)ajuste.SelectedIndex); };
 			pausa.Click += (s, e) => { if (foto != null) c.PonerPausa(!foto.Pausa); Refrescar(); };
 			aplanar.Click += (s, e) => { c.AplanarTodas(); Refrescar(); };
-			var ponerCierre = Boton("Aplicar", () => Mostrar(errGeneral, c.PonerCierre(cierre.Text, cierreActivo.IsChecked == true)));
-			cierreActivo.Click += (s, e) => Mostrar(errGeneral, c.PonerCierre(cierre.Text, cierreActivo.IsChecked == true));
+			Action aplicarCierre = () => Mostrar(errGeneral, c.PonerCierre(cierre.Text, cierreActivo.IsChecked == true));
+			var ponerCierre = Boton("Aplicar", aplicarCierre);
+			cierreActivo.Click += (s, e) => aplicarCierre();
 			var guardarClave = Boton("Guardar licencia", () =>
 			{
 				string r = LicenciaRzr.PonerClave(clave.Text);
