@@ -183,11 +183,11 @@ namespace LorroRa
 
 		// ---- piezas ----
 		private static string Num(double x) { return double.IsNaN(x) ? "—" : Rz.Num(x); }
-		private static TextBlock TextoError() { return new TextBlock { Foreground = Brushes.Red, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center }; }
+		private static TextBlock TextoError() { return new TextBlock { Foreground = Brushes.Red, VerticalAlignment = VerticalAlignment.Center }; }
 		private static void Mostrar(TextBlock t, string error) { t.Text = error ?? ""; }
 		private static Button Boton(string texto, Action a)
 		{
-			var b = new Button { Content = texto, Margin = new Thickness(4, 0, 0, 0), Padding = new Thickness(6, 1, 6, 1) };
+			var b = new Button { Content = texto, Padding = new Thickness(6, 1, 6, 1) };
 			b.Click += (s, e) => a();
 			return b;
 		}
