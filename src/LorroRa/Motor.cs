@@ -206,8 +206,13 @@ namespace LorroRa
 		/// </summary>
 		private readonly ConcurrentQueue<string> csv = new ConcurrentQueue<string>();
 		/// <summary>
+		/// Rows already taken from csv that the last append could not write; they go first next time.
+		/// </summary>
+		private readonly StringBuilder csvPendiente = new StringBuilder();
+		/// <summary>
 		/// Dirty flags: set by any state change and cleared by VolcarDisco just before it
-		/// serializes, so a change made during a write marks the file again.
+		/// serializes, so a change made during a write marks the file again. A failed write sets
+		/// its flag again.
 		/// </summary>
 		private volatile bool estadoSucio, cfgSucia;
 		private Thread hiloDisco;
@@ -1404,8 +1409,8 @@ namespace LorroRa
 				}
 				EnlazarLiderL(ll, ls, pasos);
 			}
-			// todas0 is also true when the leader could not be read, since pl then stays empty.
-			bool todas0 = pl.Count == 0;
+			// todas0 needs a leader read: an unread leader leaves pl empty without being flat.
+			bool todas0 = llOk && pl.Count == 0;
 			if (planasForzadas && !cfg.Pausa) planasForzadas = false; // réplica reanudada: fuera el botón
 			foreach (Seg s in segs)
 			{
@@ -1633,7 +1638,7 @@ namespace LorroRa
 						foreach (IOrden o in ll.Vivas)
 							if (!Rz.EsNuestra(o.Nombre) && !porOrden.ContainsKey(o) && o.Instrumento == m.Instrumento && o.Accion == m.Accion
 								&& o.Tipo == m.Tipo && o.Limite == m.Lim && o.Stop == m.Stop && o.Cantidad == m.CantLider) { lider = o; break; }
-					if (lider != null) { m.Lider = lider; m.IdLider = lider.Id ?? m.IdLider; porOrden[lider] = m; m.LiderViva = true; }
+					if (lider != null) { m.Lider = lider; m.IdLider = lider.Id ?? m.IdLider; m.Gtd = lider.Gtd; porOrden[lider] = m; m.LiderViva = true; }
 					else m.LiderViva = false;
 					// Enlazado is set even when no match was found, so the orphan rule can then
 					// cancel the twins of a leader order that no longer exists.
@@ -2053,7 +2058,7 @@ namespace LorroRa
 		/// <summary>
 		/// Appends queued rows to the day's CSV file, named from Ahora(), and writes the header
 		/// only when the file is new. Each dirty file is serialized under `cand` and replaced
-		/// atomically; errors are only logged.
+		/// atomically; errors are logged, and what failed is written on the next flush.
 		/// </summary>
 		public void VolcarDisco()
 		{
@@ -2061,14 +2066,15 @@ namespace LorroRa
 			{
 				try
 				{
-					if (!csv.IsEmpty)
+					if (!csv.IsEmpty || csvPendiente.Length > 0)
 					{
 						string ruta = Path.Combine(dir, "registro_" + Ahora().ToString("yyyyMMdd", Rz.Inv) + ".csv");
 						StringBuilder sb = new StringBuilder();
 						string linea;
 						if (!File.Exists(ruta)) sb.Append(CSV_CABECERA).Append("\r\n");
-						while (csv.TryDequeue(out linea)) sb.Append(linea).Append("\r\n");
-						File.AppendAllText(ruta, sb.ToString(), new UTF8Encoding(false));
+						while (csv.TryDequeue(out linea)) csvPendiente.Append(linea).Append("\r\n");
+						File.AppendAllText(ruta, sb.Append(csvPendiente).ToString(), new UTF8Encoding(false));
+						csvPendiente.Clear();
 					}
 					if (cfgSucia)
 					{
@@ -2077,14 +2083,14 @@ namespace LorroRa
 						cfgSucia = false;
 						string t = null;
 						lock (cand) t = cfg.Texto();
-						Atomico(Path.Combine(dir, "config.txt"), t);
+						try { Atomico(Path.Combine(dir, "config.txt"), t); } catch { cfgSucia = true; throw; }
 					}
 					if (estadoSucio)
 					{
 						estadoSucio = false;
 						string t = null;
 						lock (cand) t = EstadoTextoL();
-						Atomico(Path.Combine(dir, "estado.txt"), t);
+						try { Atomico(Path.Combine(dir, "estado.txt"), t); } catch { estadoSucio = true; throw; }
 					}
 				}
 				catch (Exception e) { Log("disco: " + e.Message); }

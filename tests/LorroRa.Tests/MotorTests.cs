@@ -56,7 +56,9 @@ namespace LorroRa.Tests
 		[Fact]
 		public void Pulso_CorrigeAplanaOSoloAvisaUnaCuentaQueNoCuadra()
 		{
-			var esc = new Escenario("Sim101", "Sim102");
+			var otra = new Connection("Otra", ConnectionStatus.Connected);
+			var esc = new Escenario("Sim102");
+			esc.Cuenta("Sim101", otra);
 			Motor m = esc.Motor("Sim101", "Sim102");
 			esc.Orden("Sim101", Compra, OrderType.Market, 1);
 			esc.Orden("Sim102", Compra, OrderType.Market, 2);   // la cuenta opera a mano: 3 donde toca 1
@@ -74,7 +76,12 @@ namespace LorroRa.Tests
 			esc.Pulsos(1);
 			Assert.Equal(EstadoSeg.Esperando, esc.Fila("Sim102").Estado);
 			esc.Orden("Sim101", Compra, OrderType.Market, 1);   // mientras espera no copia
+			otra.Status = ConnectionStatus.Disconnected;         // la líder, aún larga, cae un pulso
+			esc.Pulsos(1);
+			otra.Status = ConnectionStatus.Connected;
+			esc.Pulsos(3);
 			Assert.Equal(0, esc.Pos("Sim102"));
+			Assert.False(esc.Evento("Sim102 vuelve a copiar"));
 			esc.Orden("Sim101", Venta, OrderType.Market, 2);
 			esc.Pulsos(1);
 			Assert.True(esc.Evento("Sim102 vuelve a copiar"));
@@ -289,9 +296,16 @@ namespace LorroRa.Tests
 			Motor m = esc.Motor("Sim101", "Sim102:x2");
 			m.PonerLimite("Sim102", "250");
 			m.PonerCierre("9:05", false);
-			Order o = esc.Orden("Sim101", Compra, OrderType.Limit, 1, lim: 99);
+			string ruta = Path.Combine(esc.Dir, "registro_20261215.csv");
+			m.VolcarDisco();
+			Order o;
+			using (new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.None))   // otro programa tiene el registro abierto
+			{
+				o = esc.Orden("Sim101", Compra, OrderType.Limit, 1, lim: 99);
+				m.VolcarDisco();
+			}
 			m.Parar();
-			string[] csv = File.ReadAllLines(Path.Combine(esc.Dir, "registro_20261215.csv"));
+			string[] csv = File.ReadAllLines(ruta);
 			Assert.Equal(Motor.CSV_CABECERA, csv[0]);
 			Assert.Contains(csv, l => l.Contains(";ALTA;") && l.Contains(";Sim102;"));
 			Assert.Contains("mapa=", File.ReadAllText(Path.Combine(esc.Dir, "estado.txt")));
