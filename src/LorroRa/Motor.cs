@@ -269,7 +269,7 @@ namespace LorroRa
 				try { ruta = Path.Combine(dir, "estado.txt"); if (File.Exists(ruta)) LeerEstadoL(File.ReadAllText(ruta, Encoding.UTF8)); } catch (Exception e) { Log("estado: " + e.Message); }
 				arrancado = true;
 				fin = false;
-				EvL(3, "RYZENREPLICATOR 0.4.2 arrancado",
+				EvL(3, "RYZENREPLICATOR " + Rz.VERSION + " arrancado",
 					porToken.Count > 0 ? porToken.Count + " órdenes en el mapa guardado" : "Sin órdenes pendientes guardadas");
 			}
 			if (DiscoEnHilo)
@@ -492,7 +492,7 @@ namespace LorroRa
 						int tam = obj - act;
 						if (tam == 0) { saltadas++; Csv("SALTADA", "", x.Instrumento, s.C.Nombre, "ejecucion", 0, double.NaN, "tamaño 0"); continue; }
 						s.Mandado[x.Instrumento] = obj;
-						pasos.Add(new Paso { Tipo = 3, S = s, Instr = x.Instrumento, Cant = tam, Nombre = "RZR-EJEC", Causa = "ejecucion" });
+						pasos.Add(new Paso { Tipo = 3, S = s, Instr = x.Instrumento, Cant = tam, Nombre = Rz.N_EJEC, Causa = "ejecucion" });
 						n++;
 					}
 					ev.Meta = "Copiando la ejecución en " + n + " cuenta" + (n == 1 ? "" : "s");
@@ -678,7 +678,7 @@ namespace LorroRa
 			double dif = tick > 0 ? (g.Precio - m.LiderPrecio) / tick * Rz.Signo(m.Accion) : double.NaN;
 			// Time between the leader fill and the twin fill, in milliseconds. It is negative when
 			// the twin filled first.
-			double ms = (g.TFill - m.TLiderFill) * 1000.0 / Stopwatch.Frequency;
+			double ms = (g.TFill - m.TLiderFill) * K;
 			// Session counters: rows with a known tick difference, the sum of absolute
 			// differences, and rows at the same price.
 			if (!double.IsNaN(dif)) { fills++; sumaDif += Math.Abs(dif); if (Math.Abs(dif) < 1e-9) fillsMismo++; }
@@ -732,9 +732,9 @@ namespace LorroRa
 								// any own fill resets the count.
 								s.RechazosAjuste++;
 								s.Motivo = "Orden rechazada" + (string.IsNullOrEmpty(ev.Comentario) ? "" : ": " + ev.Comentario);
-								EvL(2, s.C.Nombre + ": " + (o.Nombre == "RZR-AJUSTE" ? "corrección" : "orden") + " rechazada", string.IsNullOrEmpty(ev.Comentario) ? "Las demás cuentas siguen" : ev.Comentario);
+								EvL(2, s.C.Nombre + ": " + (o.Nombre == Rz.N_AJUSTE ? "corrección" : "orden") + " rechazada", string.IsNullOrEmpty(ev.Comentario) ? "Las demás cuentas siguen" : ev.Comentario);
 								Csv("RECHAZADA", "", o.Instrumento, s.C.Nombre, o.Nombre, ev.Cantidad, double.NaN, ev.Comentario);
-								if (o.Nombre == "RZR-EJEC") s.Mandado.Remove(o.Instrumento);  // el próximo tick lo reintenta
+								if (o.Nombre == Rz.N_EJEC) s.Mandado.Remove(o.Instrumento);  // el próximo tick lo reintenta
 							}
 							else if (est == EstadoOrden.Filled) { s.RechazosAjuste = 0; if (s.Motivo.StartsWith("Orden rechazada") || s.Motivo.StartsWith("Corrección")) s.Motivo = ""; }
 						}
@@ -858,7 +858,7 @@ namespace LorroRa
 			long tf = Stopwatch.GetTimestamp();
 			double ms = (tf - t0) * K, resp = (tf - ta) * K;
 			string acc = p.Tipo == 0 ? "ALTA" : p.Tipo == 1 ? "CAMBIO" : p.Tipo == 2 ? "CANCELA"
-				: p.Nombre == "RZR-AJUSTE" ? "AJUSTE" : p.Nombre == "RZR-APLANAR" ? "APLANAR" : "EJECUCION";
+				: p.Nombre == Rz.N_AJUSTE ? "AJUSTE" : p.Nombre == Rz.N_APLANAR ? "APLANAR" : "EJECUCION";
 			// Every step writes one CSV row; a failed step is recorded as ERROR together with its
 			// reason.
 			Csv(ok ? acc : "ERROR", m != null ? m.IdLider : "", m != null ? m.Instrumento : p.Instr, s.C.Nombre, acc.ToLowerInvariant(), p.Cant, ms, err ?? p.Causa);
@@ -1471,7 +1471,7 @@ namespace LorroRa
 						if (cu >= CHEQUEOS_ANTES && s.RechazosAjuste < MAX_RECHAZOS_AJUSTE)
 						{
 							s.Chequeos[p.Instrumento] = 0;
-							pasos.Add(new Paso { Tipo = 3, S = s, Instr = p.Instrumento, Cant = -p.Cantidad, Nombre = "RZR-APLANAR", Causa = "debe estar plana" });
+							pasos.Add(new Paso { Tipo = 3, S = s, Instr = p.Instrumento, Cant = -p.Cantidad, Nombre = Rz.N_APLANAR, Causa = "debe estar plana" });
 						}
 					}
 					s.Estado = s.Fuera ? EstadoSeg.FueraLimite : enCierre ? EstadoSeg.Cierre : EstadoSeg.Esperando;
@@ -1561,7 +1561,7 @@ namespace LorroRa
 						todoPlano = false;
 						int cu; s.Chequeos.TryGetValue(ix, out cu); s.Chequeos[ix] = ++cu;
 						// No se corrige la primera vez que se ve: se espera al siguiente pulso
-						if (cu < 2) { hayAbierta = cfg.Ajuste != Ajuste.Avisar; continue; }
+						if (cu < CHEQUEOS_ANTES) { hayAbierta = cfg.Ajuste != Ajuste.Avisar; continue; }
 						// gemela viva cuya orden de la líder ya terminó: se cancela en lugar de corregir
 						bool descartada = false;
 						// If a twin on this instrument belongs to a leader order that is no longer
@@ -1603,7 +1603,7 @@ namespace LorroRa
 							if (cfg.Modo == Modo.Ejecuciones) s.Mandado[ix] = obj;
 							// Corregir sends the signed difference at market, net of twins still
 							// expected to fill.
-							pasos.Add(new Paso { Tipo = 3, S = s, Instr = ix, Cant = dif2, Nombre = "RZR-AJUSTE", Causa = por + ": " + act + " -> " + obj });
+							pasos.Add(new Paso { Tipo = 3, S = s, Instr = ix, Cant = dif2, Nombre = Rz.N_AJUSTE, Causa = por + ": " + act + " -> " + obj });
 						}
 					}
 					if (!hayDivergencia) s.AvisoDif = false;
@@ -1714,7 +1714,7 @@ namespace LorroRa
 					if (Rz.Viva(e) && !Rz.Cancelando(e)) pasos.Add(new Paso { Tipo = 2, S = s, Orden = o, Instr = o.Instrumento, Causa = motivo });
 				}
 				foreach (PosInfo p in s.Cuenta.Posiciones())
-					if (p.Cantidad != 0) pasos.Add(new Paso { Tipo = 3, S = s, Instr = p.Instrumento, Cant = -p.Cantidad, Nombre = "RZR-APLANAR", Causa = motivo });
+					if (p.Cantidad != 0) pasos.Add(new Paso { Tipo = 3, S = s, Instr = p.Instrumento, Cant = -p.Cantidad, Nombre = Rz.N_APLANAR, Causa = motivo });
 				lock (cand) s.Chequeos.Clear();
 				Ejecutar(pasos, t0, false);
 			}
