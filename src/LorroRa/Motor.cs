@@ -1295,7 +1295,7 @@ namespace LorroRa
 				if (diaActual.Length > 0)
 				{
 					esperadas = rechSinResolver = saltadas = divergencias = fills = fillsMismo = 0;
-					sumaDif = 0; fills = 0; msSuma = 0; msN = 0; msPeor = double.NaN; msSerieN = 0;
+					sumaDif = 0; msSuma = 0; msN = 0; msPeor = double.NaN; msSerieN = 0;
 					divTexto = "";
 					EvL(3, "Nueva sesión " + hoy, "Contadores y límites diarios a cero");
 				}
@@ -1409,8 +1409,8 @@ namespace LorroRa
 				}
 				EnlazarLiderL(ll, ls, pasos);
 			}
-			// todas0 needs a leader read: an unread leader leaves pl empty without being flat.
-			bool todas0 = llOk && pl.Count == 0;
+			// The leader counts as flat only once read: an unread leader also leaves pl empty.
+			bool liderPlana = llOk && pl.Count == 0;
 			if (planasForzadas && !cfg.Pausa) planasForzadas = false; // réplica reanudada: fuera el botón
 			foreach (Seg s in segs)
 			{
@@ -1426,7 +1426,7 @@ namespace LorroRa
 					Csv("LIMITE", "", "", s.C.Nombre, "limite diario", 0, double.NaN, Rz.Dec(s.Hoy) + " <= -" + Rz.Dec(s.C.LimiteDiario));
 				}
 				// órdenes vivas del replicador
-				var comprando = new HashSet<string>();   // instrumentos con algo vivo propio
+				var ocupados = new HashSet<string>();   // instrumentos con algo vivo propio
 				var huerfanas = new List<IOrden>();
 				// Live tokened orders are orphan candidates. An instrument counts as busy if it
 				// has an untokened own order, or a twin in transit or of market type.
@@ -1438,12 +1438,12 @@ namespace LorroRa
 					if (!Rz.Viva(e)) continue;
 					bool nuestra = Rz.TokenDe(n) != null;
 					if (nuestra) huerfanas.Add(o);
-					if (!nuestra || Rz.Transito(e) || o.Tipo == TipoOrden.Market) comprando.Add(ix);
+					if (!nuestra || Rz.Transito(e) || o.Tipo == TipoOrden.Market) ocupados.Add(ix);
 				}
 				// Own orders that are terminal, or whose state cannot be read, are dropped. The
 				// ones that remain mark their instruments busy.
 				s.Propias.RemoveAll(o => { try { return Rz.Terminal(o.Estado); } catch { return true; } });
-				foreach (IOrden o in s.Propias) { try { comprando.Add(o.Instrumento); } catch { } }
+				foreach (IOrden o in s.Propias) { try { ocupados.Add(o.Instrumento); } catch { } }
 				// A paused account has its live twins cancelled every pulse while its positions
 				// stay as they are.
 				if (s.C.Pausada)
@@ -1453,7 +1453,7 @@ namespace LorroRa
 				}
 				if (s.EsperaTodo)
 				{
-					if (todas0) { s.EsperaTodo = false; EvL(0, s.C.Nombre + " vuelve a copiar", "La líder quedó plana"); }
+					if (liderPlana) { s.EsperaTodo = false; EvL(0, s.C.Nombre + " vuelve a copiar", "La líder quedó plana"); }
 				}
 				// Accounts in any flattening state have their twins cancelled. Each non-zero
 				// position with no own order in flight is closed at market once it has been seen
@@ -1466,7 +1466,7 @@ namespace LorroRa
 					foreach (PosInfo p in l2.Pos)
 					{
 						if (p.Cantidad == 0) { s.Chequeos.Remove(p.Instrumento); continue; }
-						if (comprando.Contains(p.Instrumento)) { s.Chequeos[p.Instrumento] = 0; continue; }
+						if (ocupados.Contains(p.Instrumento)) { s.Chequeos[p.Instrumento] = 0; continue; }
 						int cu; s.Chequeos.TryGetValue(p.Instrumento, out cu); s.Chequeos[p.Instrumento] = ++cu;
 						if (cu >= CHEQUEOS_ANTES && s.RechazosAjuste < MAX_RECHAZOS_AJUSTE)
 						{
@@ -1502,7 +1502,7 @@ namespace LorroRa
 						if (g == null || (g.Orden != null && !ReferenceEquals(g.Orden, o))) { pasos.Add(new Paso { Tipo = 2, S = s, Orden = o, Instr = o.Instrumento, Causa = "huérfana: duplicada" }); continue; }
 						// solo se retira si la orden de la líder ya está enlazada y terminó
 						// o se pidió cancelarla, y así durante dos pulsos seguidos
-						if (!(m.Enlazado)) continue;
+						if (!m.Enlazado) continue;
 						if (m.LiderViva && !m.CancelPedida) { g.TicksHuerfana = 0; continue; }
 						if (++g.TicksHuerfana < CHEQUEOS_ANTES) continue;
 						g.TicksHuerfana = 0;
@@ -1539,9 +1539,9 @@ namespace LorroRa
 						int dif = obj - act;
 						// In execution mode the observed position becomes the last sent target, so
 						// AlEjecLider measures its next order from reality.
-						if (cfg.Modo == Modo.Ejecuciones && !comprando.Contains(ix)) s.Mandado[ix] = act; // informativo
+						if (cfg.Modo == Modo.Ejecuciones && !ocupados.Contains(ix)) s.Mandado[ix] = act; // informativo
 						if (dif == 0) { s.Chequeos.Remove(ix); continue; }
-						if (comprando.Contains(ix)) { s.Chequeos[ix] = 0; hayAbierta = true; todoPlano = false; continue; }
+						if (ocupados.Contains(ix)) { s.Chequeos[ix] = 0; hayAbierta = true; todoPlano = false; continue; }
 						// en modo Ordenes lo que las gemelas aún deben llenar no cuenta como diferencia
 						int faltaOrdenes = 0;
 						if (cfg.Modo == Modo.Ordenes)
@@ -1937,12 +1937,12 @@ namespace LorroRa
 		}
 		public string PonerCierre(string hora, bool activo)
 		{
-			TimeSpan r3;
-			if (!Config.Hora(hora, out r3)) return "Hora no válida. Formato HH:MM";
+			TimeSpan h;
+			if (!Config.Hora(hora, out h)) return "Hora no válida. Formato HH:MM";
 			lock (cand)
 			{
 				// Stored normalized as HH:MM, zero-padded.
-				cfg.Cierre = r3.Hours.ToString("00") + ":" + r3.Minutes.ToString("00");
+				cfg.Cierre = h.Hours.ToString("00") + ":" + h.Minutes.ToString("00");
 				cfg.CierreActivo = activo; cfgSucia = true;
 				EvL(3, activo ? "Cierre obligatorio a las " + cfg.Cierre : "Cierre obligatorio desactivado", activo ? "Todas las cuentas que copian se aplanan a esa hora" : "");
 			}
