@@ -1,9 +1,9 @@
 /*
  * Wraps one NinjaTrader Account behind the neutral ICuenta model. Platform order and execution
  * events are turned into EvOrden and EvEjec and passed on, and orders from CrearOrden or
- * OrdenesVivas come back as OrdenNT wrappers. Every Order maps to a single wrapper through the env
- * table, so the wrapper seen in a later event is the same object returned when the order was
- * created. Instruments are resolved by full name through a static cache that orders, executions
+ * OrdenesVivas come back as OrdenNT wrappers. Every Order maps to a single wrapper through the
+ * envolturas table, so the wrapper seen in a later event is the same object returned when the order
+ * was created. Instruments are resolved by full name through a static cache that orders, executions
  * and positions fill, with a platform lookup as fallback. The platform events stay subscribed only
  * while a handler is attached to either ICuenta event, and static switch methods translate between
  * the two sets of enums.
@@ -34,11 +34,11 @@ namespace NinjaTrader.NinjaScript.AddOns.Altezo
         /// object for alOrden, alEjec and enganchada, so subscription changes and wrapper creation
         /// never interleave.
         /// </summary>
-        private readonly Dictionary<Order, OrdenNT> env = new Dictionary<Order, OrdenNT>();
+        private readonly Dictionary<Order, OrdenNT> envolturas = new Dictionary<Order, OrdenNT>();
         /// <summary>
         /// Static, so all CuentaNT instances share one name-to-instrument cache keyed by
         /// Instrument.FullName. A concurrent dictionary is used because it is written from event
-        /// handlers and read from order calls without taking the env lock.
+        /// handlers and read from order calls without taking the envolturas lock.
         /// </summary>
         private static readonly ConcurrentDictionary<string, Instrument> instrumentos =
             new ConcurrentDictionary<string, Instrument>();
@@ -58,15 +58,15 @@ namespace NinjaTrader.NinjaScript.AddOns.Altezo
         {
             // Adding a handler always calls Enganchar, which is a no-op after the first time, so
             // the platform events are attached once no matter how many handlers subscribe.
-            add { lock (env) { alOrden += value; Enganchar(); } }
+            add { lock (envolturas) { alOrden += value; Enganchar(); } }
             // Soltar detaches only when both alOrden and alEjec are null, so removing the last
             // order handler keeps the platform hooks while an execution handler remains.
-            remove { lock (env) { alOrden -= value; Soltar(); } }
+            remove { lock (envolturas) { alOrden -= value; Soltar(); } }
         }
         public event Action<ICuenta, EvEjec> Ejecutada
         {
-            add { lock (env) { alEjec += value; Enganchar(); } }
-            remove { lock (env) { alEjec -= value; Soltar(); } }
+            add { lock (envolturas) { alEjec += value; Enganchar(); } }
+            remove { lock (envolturas) { alEjec -= value; Soltar(); } }
         }
 
         private void Enganchar()
@@ -88,28 +88,28 @@ namespace NinjaTrader.NinjaScript.AddOns.Altezo
 
         /// <summary>Objeto de orden único por cada orden real. Guarda una referencia
         /// al instrumento, para no tener que pedirlo otra vez.</summary>
-        private OrdenNT Env(Order o)
+        private OrdenNT Envolver(Order o)
         {
-            lock (env)
+            lock (envolturas)
             {
                 OrdenNT w;
-                if (env.TryGetValue(o, out w)) return w;
+                if (envolturas.TryGetValue(o, out w)) return w;
                 // Sweep of finished orders. For example, at 4001 entries the next new order
                 // removes every Filled, Cancelled or Rejected key before adding its own. Live
                 // orders are kept, so the table can still hold more than 4000 entries if most of
                 // them are live.
-                if (env.Count > 4000)
+                if (envolturas.Count > 4000)
                 {
                     // Keys are collected first and removed afterwards because a Dictionary cannot
                     // be modified while its keys are being enumerated.
                     var muertas = new List<Order>();
-                    foreach (Order k in env.Keys)
+                    foreach (Order k in envolturas.Keys)
                         if (k.OrderState == OrderState.Filled || k.OrderState == OrderState.Cancelled || k.OrderState == OrderState.Rejected)
                             muertas.Add(k);
-                    foreach (Order k in muertas) env.Remove(k);
+                    foreach (Order k in muertas) envolturas.Remove(k);
                 }
                 w = new OrdenNT(o);
-                env[o] = w;
+                envolturas[o] = w;
                 // Caching the instrument here lets CrearOrden, Tick and ValorPunto later find it
                 // by name without a platform lookup.
                 if (o.Instrument != null) instrumentos[o.Instrument.FullName] = o.Instrument;
@@ -125,7 +125,7 @@ namespace NinjaTrader.NinjaScript.AddOns.Altezo
             // table.
             if (e.Order.OrderType == OrderType.Unknown) return;
             var ev = new EvOrden();
-            ev.Orden = Env(e.Order);
+            ev.Orden = Envolver(e.Order);
             ev.Estado = Estado(e.OrderState);
             ev.Cantidad = e.Quantity;
             ev.Llenado = e.Filled;
@@ -188,9 +188,9 @@ namespace NinjaTrader.NinjaScript.AddOns.Altezo
             Order o = a.CreateOrder(i, AccionNT(accion), TipoNT(tipo), OrderEntry.Manual, TifNT(tif),
                                     cantidad, limite, stop, oco ?? "", nombre,
                                     tif == Tif.Gtd && gtd < Rz.SinFecha ? gtd : Globals.MaxDate, null);
-            // A created order goes through Env, so the wrapper returned here is the same object
-            // later delivered in its OrdenActualizada events.
-            return o == null ? null : Env(o);
+            // A created order goes through Envolver, so the wrapper returned here is the same
+            // object later delivered in its OrdenActualizada events.
+            return o == null ? null : Envolver(o);
         }
         /// <summary>
         /// The cast requires an IOrden produced by this class; any other implementation throws
@@ -237,15 +237,15 @@ namespace NinjaTrader.NinjaScript.AddOns.Altezo
         {
             var src = new List<Order>();
             // Only matching orders are copied while the lock is held. Their wrappers are made
-            // after it is released, so the lock on a.Orders is never held while Env takes the env
-            // lock.
+            // after it is released, so the lock on a.Orders is never held while Envolver takes the
+            // envolturas lock.
             lock (a.Orders)
             {
                 foreach (Order o in a.Orders)
                     if (o != null && o.Instrument != null && Rz.Viva(Estado(o.OrderState))) src.Add(o);
             }
             var r = new List<IOrden>(src.Count);
-            foreach (Order o in src) r.Add(Env(o));
+            foreach (Order o in src) r.Add(Envolver(o));
             return r;
         }
 
